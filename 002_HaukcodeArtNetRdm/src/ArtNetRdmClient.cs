@@ -40,6 +40,11 @@ public class ArtNetRdmClient : ArtNetClient
     /// </summary>
     public const ushort AllSubDevices = 0xFFFF;
 
+    public ArtNetRdmClient(IPAddress localAddress, int port = DefaultPort)
+        : base(localAddress, port, IgnorePacket)
+    {
+    }
+
     private static Task IgnorePacket(ReceiveDataPacket packet)
     {
         return Task.CompletedTask;

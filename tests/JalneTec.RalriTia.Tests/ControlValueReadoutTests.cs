@@ -15,7 +15,7 @@ public class ControlValueReadoutTests
     [InlineData("Toggle", 0, null, 0, "Open|Closed", "Closed")]
     [InlineData("Counter", 0, null, 3, "#{0}", "#3")]
     [InlineData("Level", 0.25, null, 0, "{2}", "25%")]
-    public void Text_and_format_follow_the_kind(string kind, double value, string choice, int number, string format, string expected)
+    public void Text_and_format_follow_the_kind(string kind, double value, string? choice, int number, string format, string expected)
     {
         var status = new ControlValueStatus { HasValue = true, Kind = kind, Value = value, ChoiceName = choice, Number = number };
 
