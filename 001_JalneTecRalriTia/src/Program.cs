@@ -1,6 +1,11 @@
+using JalneTec.MagnusEngine;
+using JalneTec.MagnusEngine.Contract;
+using JalneTec.RalriTia.BusinessObject;
+using JalneTec.RalriTia.BusinessObject.Interfaces;
 using JalneTec.RalriTia.Common;
 using JalneTec.RalriTia.Extensions;
 using JalneTec.RalriTia.Services;
+using JalneTec.RalriTia.Services.Discovery;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Serilog;
@@ -14,6 +19,14 @@ builder.Services.AddControllers();
 builder.Services.AddSignalR();
 
 builder.Services.AddSingleton<IWebServerInfo, WebServerInfo>();
+builder.Services.AddSingleton<IConfigManager, ConfigManager>();
+builder.Services.AddSingleton<IIoManager, IoManager>();
+builder.Services.AddSingleton<IAudioManager, AudioManager>();
+builder.Services.AddSingleton<IRecordManager, RecordManager>();
+builder.Services.AddSingleton<PortOperationManager>();
+builder.Services.AddSingleton<DeviceStatusBuilder>();
+builder.Services.AddSingleton<NetworkDiscoveryService>();
+builder.Services.AddHostedService(services => services.GetRequiredService<NetworkDiscoveryService>());
 
 var app = builder.Build();
 

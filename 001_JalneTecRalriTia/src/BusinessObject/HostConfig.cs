@@ -1,0 +1,13 @@
+namespace JalneTec.RalriTia.BusinessObject;
+
+public class HostConfig
+{
+    public string? DeviceNickname { get; set; }
+    public string? ShowName { get; set; }
+    public string? FixedVncPassword { get; set; }
+}
+
+public class OutputConfig
+{
+    public bool OutputMute { get; set; }
+}
