@@ -1,11 +1,15 @@
 using JalneTec.MagnusEngine;
 using JalneTec.MagnusEngine.Contract;
+using JalneTec.RalriTia.Authorization;
 using JalneTec.RalriTia.BusinessObject;
 using JalneTec.RalriTia.BusinessObject.Interfaces;
 using JalneTec.RalriTia.Common;
 using JalneTec.RalriTia.Extensions;
+using JalneTec.RalriTia.Interfaces;
 using JalneTec.RalriTia.Services;
 using JalneTec.RalriTia.Services.Discovery;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Diagnostics;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Serilog;
@@ -17,6 +21,9 @@ builder.Services.AddSerilog(config => Program.ConfigureLogging(config));
 
 builder.Services.AddControllers();
 builder.Services.AddSignalR();
+builder.Services.AddAuthentication(TokenAuthenticationHandler.SchemeName)
+    .AddScheme<AuthenticationSchemeOptions, TokenAuthenticationHandler>(TokenAuthenticationHandler.SchemeName, null);
+builder.Services.AddAuthorization();
 
 builder.Services.AddSingleton<IWebServerInfo, WebServerInfo>();
 builder.Services.AddSingleton<IConfigManager, ConfigManager>();
@@ -27,10 +34,27 @@ builder.Services.AddSingleton<PortOperationManager>();
 builder.Services.AddSingleton<DeviceStatusBuilder>();
 builder.Services.AddSingleton<NetworkDiscoveryService>();
 builder.Services.AddHostedService(services => services.GetRequiredService<NetworkDiscoveryService>());
+builder.Services.AddSingleton<IStorageManager, StorageManager>();
+builder.Services.AddSingleton<IFixtureManager, FixtureManager>();
 
 var app = builder.Build();
 
+// What an action refuses reaches the caller as a status with the message.
+app.UseExceptionHandler(error => error.Run(async context =>
+{
+    var exception = context.Features.Get<IExceptionHandlerFeature>()?.Error;
+    context.Response.StatusCode = exception switch
+    {
+        UnauthorizedAccessException => StatusCodes.Status403Forbidden,
+        KeyNotFoundException => StatusCodes.Status404NotFound,
+        InvalidOperationException or UserFacingException => StatusCodes.Status400BadRequest,
+        _ => StatusCodes.Status500InternalServerError,
+    };
+    await context.Response.WriteAsJsonAsync(new { error = context.Response.StatusCode == 500 ? "Internal error" : exception?.Message });
+}));
 app.UseWebSockets();
+app.UseAuthentication();
+app.UseAuthorization();
 app.MapControllers();
 
 app.Lifetime.ApplicationStarted.Register(() =>

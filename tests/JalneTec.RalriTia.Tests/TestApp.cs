@@ -10,11 +10,16 @@ namespace JalneTec.RalriTia.Tests;
 public sealed class TestApp : WebApplicationFactory<Program>
 {
     private readonly Dictionary<string, string?> settings;
+    private readonly bool ownsDataFolder;
 
+    /// <summary>A Storage:Folder in the settings is used and kept; else the app gets a temporary one.</summary>
     public TestApp(Dictionary<string, string?>? settings = null)
     {
-        DataFolder = Directory.CreateTempSubdirectory("ralritia-").FullName;
-        this.settings = new Dictionary<string, string?>(settings ?? []) { ["Storage:Folder"] = DataFolder };
+        this.settings = new Dictionary<string, string?>(settings ?? []);
+        ownsDataFolder = !this.settings.ContainsKey("Storage:Folder");
+        if (ownsDataFolder)
+            this.settings["Storage:Folder"] = Directory.CreateTempSubdirectory("ralritia-").FullName;
+        DataFolder = this.settings["Storage:Folder"]!;
     }
 
     public string DataFolder { get; }
@@ -27,7 +32,7 @@ public sealed class TestApp : WebApplicationFactory<Program>
     protected override void Dispose(bool disposing)
     {
         base.Dispose(disposing);
-        if (disposing && Directory.Exists(DataFolder))
+        if (disposing && ownsDataFolder && Directory.Exists(DataFolder))
             Directory.Delete(DataFolder, true);
     }
 }
