@@ -8,6 +8,7 @@ using JalneTec.RalriTia.Extensions;
 using JalneTec.RalriTia.Interfaces;
 using JalneTec.RalriTia.Services;
 using JalneTec.RalriTia.Services.Discovery;
+using JalneTec.RalriTia.Vnc;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Diagnostics;
 using Microsoft.AspNetCore.Hosting.Server;
@@ -36,6 +37,7 @@ builder.Services.AddSingleton<NetworkDiscoveryService>();
 builder.Services.AddHostedService(services => services.GetRequiredService<NetworkDiscoveryService>());
 builder.Services.AddSingleton<IStorageManager, StorageManager>();
 builder.Services.AddSingleton<IFixtureManager, FixtureManager>();
+builder.Services.AddSingleton<IRemoteScreenSessions, RemoteScreenSessions>();
 
 var app = builder.Build();
 
