@@ -8,6 +8,8 @@ using JalneTec.RalriTia.Extensions;
 using JalneTec.RalriTia.Interfaces;
 using JalneTec.RalriTia.Services;
 using JalneTec.RalriTia.Services.Discovery;
+using JalneTec.RalriTia.Services.LinkedUnits;
+using Haukcode.Mdns;
 using JalneTec.RalriTia.Vnc;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Diagnostics;
@@ -38,6 +40,21 @@ builder.Services.AddHostedService(services => services.GetRequiredService<Networ
 builder.Services.AddSingleton<IStorageManager, StorageManager>();
 builder.Services.AddSingleton<IFixtureManager, FixtureManager>();
 builder.Services.AddSingleton<IRemoteScreenSessions, RemoteScreenSessions>();
+builder.Services.AddSingleton<MdnsService>();
+builder.Services.AddSingleton<LinkedUnitRegistry>();
+builder.Services.AddSingleton(_ => new UnitMonitorClient());
+builder.Services.AddSingleton<JalneTecScanner>();
+builder.Services.AddSingleton<IPeripheralDeviceScanner>(services => services.GetRequiredService<JalneTecScanner>());
+builder.Services.AddSingleton<JalneTecStatusChecker>();
+builder.Services.AddSingleton<IDeviceChecker>(services => services.GetRequiredService<JalneTecStatusChecker>());
+builder.Services.AddSingleton<IDeviceChecker, UsbPresenceDeviceChecker>();
+builder.Services.AddSingleton<IDeviceDetailsProvider, JalneTecDeviceDetailsProvider>();
+builder.Services.AddSingleton<IDeviceDetailsProvider, GenericDeviceDetailsProvider>();
+builder.Services.AddSingleton<IDeviceDetailsResolver, DeviceDetailsResolver>();
+builder.Services.AddSingleton<IControlSurfaceManager, ControlSurfaceManager>();
+builder.Services.AddSingleton<DeviceMonitorService>();
+builder.Services.AddSingleton<IDeviceMonitorService>(services => services.GetRequiredService<DeviceMonitorService>());
+builder.Services.AddHostedService(services => services.GetRequiredService<DeviceMonitorService>());
 
 var app = builder.Build();
 
