@@ -35,6 +35,8 @@ builder.Services.AddSingleton<IAudioManager, AudioManager>();
 builder.Services.AddSingleton<IRecordManager, RecordManager>();
 builder.Services.AddSingleton<PortOperationManager>();
 builder.Services.AddSingleton<DeviceStatusBuilder>();
+builder.Services.AddSingleton<IOutputManager, OutputManager>();
+builder.Services.AddSingleton<DmxKingApiClient>();
 builder.Services.AddSingleton<NetworkDiscoveryService>();
 builder.Services.AddHostedService(services => services.GetRequiredService<NetworkDiscoveryService>());
 builder.Services.AddSingleton<IStorageManager, StorageManager>();

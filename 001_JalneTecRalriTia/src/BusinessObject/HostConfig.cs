@@ -10,4 +10,7 @@ public class HostConfig
 public class OutputConfig
 {
     public bool OutputMute { get; set; }
+
+    /// <summary>The Art-Net nodes the lighting output goes to, by address.</summary>
+    public List<string> Outputs { get; set; } = [];
 }
