@@ -26,7 +26,8 @@ builder.Services.AddControllers();
 builder.Services.AddSignalR();
 builder.Services.AddAuthentication(TokenAuthenticationHandler.SchemeName)
     .AddScheme<AuthenticationSchemeOptions, TokenAuthenticationHandler>(TokenAuthenticationHandler.SchemeName, null);
-builder.Services.AddAuthorization();
+builder.Services.AddAuthorization(options =>
+    options.AddPolicy("LinkedUnitAccess", policy => policy.RequireClaim(TokenAuthenticationHandler.ApiIdClaim)));
 
 builder.Services.AddSingleton<IWebServerInfo, WebServerInfo>();
 builder.Services.AddSingleton<IConfigManager, ConfigManager>();
@@ -57,6 +58,11 @@ builder.Services.AddSingleton<IControlSurfaceManager, ControlSurfaceManager>();
 builder.Services.AddSingleton<DeviceMonitorService>();
 builder.Services.AddSingleton<IDeviceMonitorService>(services => services.GetRequiredService<DeviceMonitorService>());
 builder.Services.AddHostedService(services => services.GetRequiredService<DeviceMonitorService>());
+builder.Services.AddSingleton<IPlaybackFaderController, PlaybackFaderController>();
+builder.Services.AddSingleton<IMusicModeManager, MusicModeManager>();
+builder.Services.AddSingleton<IControlValueManager, ControlValueManager>();
+builder.Services.AddSingleton<IExtConnManager, ExtConnManager>();
+builder.Services.AddSingleton<MessageServer>();
 
 var app = builder.Build();
 
@@ -77,6 +83,7 @@ app.UseWebSockets();
 app.UseAuthentication();
 app.UseAuthorization();
 app.MapControllers();
+app.MapHub<LinkedUnitHub>("/hubs/linkedunit");
 
 app.Lifetime.ApplicationStarted.Register(() =>
 {

@@ -35,4 +35,6 @@ public interface IStorageManager
     double GetZoneDimmer(int zoneId);
 
     string VncPassword { get; }
+
+    CurrentServerState CurrentServerState { get; }
 }

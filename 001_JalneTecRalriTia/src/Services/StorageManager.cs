@@ -47,6 +47,8 @@ public class StorageManager : IStorageManager
 
     public string VncPassword => data.VncPassword!;
 
+    public CurrentServerState CurrentServerState { get; } = new();
+
     public double GetZoneDimmer(int zoneId) => data.ZoneDimmers.GetValueOrDefault(zoneId, 1);
 
     public Task<List<Zone>> ListZones() => Task.FromResult(configuration.GetSection("Zones").Get<List<Zone>>() ?? []);
