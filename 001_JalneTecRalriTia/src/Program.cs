@@ -9,8 +9,8 @@ using JalneTec.RalriTia.Interfaces;
 using JalneTec.RalriTia.Services;
 using JalneTec.RalriTia.Services.Discovery;
 using JalneTec.RalriTia.Services.LinkedUnits;
-using Haukcode.Mdns;
 using JalneTec.RalriTia.Vnc;
+using Haukcode.Mdns;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Diagnostics;
 using Microsoft.AspNetCore.Hosting.Server;
@@ -66,19 +66,24 @@ builder.Services.AddSingleton<MessageServer>();
 
 var app = builder.Build();
 
-// What an action refuses reaches the caller as a status with the message.
-app.UseExceptionHandler(error => error.Run(async context =>
+// What an action refuses reaches the caller as a status with the message; only faults are logged.
+static int StatusFor(Exception? exception) => exception switch
 {
-    var exception = context.Features.Get<IExceptionHandlerFeature>()?.Error;
-    context.Response.StatusCode = exception switch
+    UnauthorizedAccessException => StatusCodes.Status403Forbidden,
+    KeyNotFoundException => StatusCodes.Status404NotFound,
+    InvalidOperationException or UserFacingException => StatusCodes.Status400BadRequest,
+    _ => StatusCodes.Status500InternalServerError,
+};
+app.UseExceptionHandler(new ExceptionHandlerOptions
+{
+    SuppressDiagnosticsCallback = context => StatusFor(context.Exception) != StatusCodes.Status500InternalServerError,
+    ExceptionHandler = async context =>
     {
-        UnauthorizedAccessException => StatusCodes.Status403Forbidden,
-        KeyNotFoundException => StatusCodes.Status404NotFound,
-        InvalidOperationException or UserFacingException => StatusCodes.Status400BadRequest,
-        _ => StatusCodes.Status500InternalServerError,
-    };
-    await context.Response.WriteAsJsonAsync(new { error = context.Response.StatusCode == 500 ? "Internal error" : exception?.Message });
-}));
+        var exception = context.Features.Get<IExceptionHandlerFeature>()?.Error;
+        context.Response.StatusCode = StatusFor(exception);
+        await context.Response.WriteAsJsonAsync(new { error = context.Response.StatusCode == 500 ? "Internal error" : exception?.Message });
+    },
+});
 app.UseWebSockets();
 app.UseAuthentication();
 app.UseAuthorization();
