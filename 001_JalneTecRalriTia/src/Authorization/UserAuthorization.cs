@@ -10,7 +10,7 @@ namespace JalneTec.RalriTia.Authorization;
 public static class UserAuthorization
 {
     /// <summary>The signed-in user, null when the caller is no user.</summary>
-    public static User GetAuthenticatedUser(this HttpContext context)
+    public static User? GetAuthenticatedUser(this HttpContext context)
     {
         var principal = context.User;
         if (principal.Identity?.IsAuthenticated != true || principal.FindFirst(ClaimTypes.Name) is not { } name)
