@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using JalneTec.RalriTia.BusinessObject.Interfaces;
+using JalneTec.RalriTia.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using UnitsNet;
@@ -21,7 +22,7 @@ public class IoManager : IIoManager
 
     public IoManager(IConfiguration configuration, IHostEnvironment environment)
     {
-        dataFolder = Path.Combine(environment.ContentRootPath, configuration["Storage:Folder"] ?? "data");
+        dataFolder = StorageManager.DataFolder(configuration, environment);
     }
 
     public async Task<DeviceStatus> GetDeviceStatus()

@@ -31,7 +31,7 @@ public class StorageManager : IStorageManager
     public StorageManager(IConfiguration configuration, IHostEnvironment environment)
     {
         this.configuration = configuration;
-        folder = Path.Combine(environment.ContentRootPath, configuration["Storage:Folder"] ?? "data");
+        folder = DataFolder(configuration, environment);
         file = Path.Combine(folder, "storage.json");
         Directory.CreateDirectory(folder);
         data = File.Exists(file) ? JsonConvert.DeserializeObject<StoredData>(File.ReadAllText(file)) ?? new StoredData() : new StoredData();
@@ -42,6 +42,10 @@ public class StorageManager : IStorageManager
             Write();
         }
     }
+
+    /// <summary>Setting <c>Storage:Folder</c>, <c>data</c> under the content root by default.</summary>
+    public static string DataFolder(IConfiguration configuration, IHostEnvironment environment) =>
+        Path.Combine(environment.ContentRootPath, configuration["Storage:Folder"] ?? "data");
 
     public double MasterDimmer => data.MasterDimmer;
 
