@@ -38,7 +38,11 @@ public class UnitMonitorTests
         Assert.Equal(Dns.GetHostName(), status.HostName);
         Assert.Matches(@"^\d+\.\d+\.\d+$", status.Version);
         Assert.True(status.SysMemoryTotalMB > 0 && status.SysMemoryUsageMB > 0 && status.AppMemoryUsageMB > 0);
-        Assert.True(status.StorageTotalMB >= status.StorageUsageMB && status.StorageUsageMB > 0);
+        // Used is what the drive does not hold free; the blocks kept for root are free, though not available.
+        var drive = new DriveInfo(app.DataFolder);
+        Assert.Equal((int)(drive.TotalSize / (1024 * 1024)), status.StorageTotalMB);
+        var usedMB = (drive.TotalSize - drive.TotalFreeSpace) / (1024 * 1024);
+        Assert.InRange(status.StorageUsageMB!.Value, usedMB - 256, usedMB + 256);
         Assert.True(status.SysUpTimeH >= 0 && status.SysCpuUsage is >= 0 and <= 100);
         Assert.Equal(("IDLE", false), (status.Recorder, status.PlayerActive));
         Assert.Null(status.OutputMute);

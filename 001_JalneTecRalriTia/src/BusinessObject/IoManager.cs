@@ -101,7 +101,7 @@ public class IoManager : IIoManager
             return (null, null);
 
         var drive = new DriveInfo(folder.FullName);
-        return ((int)(drive.TotalSize / (1024 * 1024)), (int)((drive.TotalSize - drive.AvailableFreeSpace) / (1024 * 1024)));
+        return ((int)(drive.TotalSize / (1024 * 1024)), (int)((drive.TotalSize - drive.TotalFreeSpace) / (1024 * 1024)));
     }
 
     private static Temperature? ReadThermalZone(Func<string, bool> isType)
