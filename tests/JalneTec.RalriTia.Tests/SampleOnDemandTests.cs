@@ -31,4 +31,30 @@ public class SampleOnDemandTests
         Assert.Equal([(start + 1, 3), (start + 6.8, 4)], seen);
         Assert.Equal(start + 6.8, completedAt);
     }
+
+    [Fact]
+    public void Completion_during_a_delivery_waits_for_it_and_comes_once()
+    {
+        var source = new Subject<int>();
+        using var entered = new ManualResetEventSlim();
+        using var release = new ManualResetEventSlim();
+        using var done = new ManualResetEventSlim();
+        var completions = 0;
+        var completedDuringDelivery = false;
+        var delivering = false;
+        using var _ = source.SampleOnDemand(TimeSpan.FromMilliseconds(10), DefaultScheduler.Instance)
+            .Subscribe(
+                x => { delivering = true; entered.Set(); release.Wait(); delivering = false; },
+                () => { completedDuringDelivery |= delivering; Interlocked.Increment(ref completions); done.Set(); });
+
+        source.OnNext(1);
+        Assert.True(entered.Wait(TimeSpan.FromSeconds(5)));
+        source.OnCompleted();
+        release.Set();
+        Assert.True(done.Wait(TimeSpan.FromSeconds(5)));
+        Thread.Sleep(100);
+
+        Assert.False(completedDuringDelivery);
+        Assert.Equal(1, completions);
+    }
 }

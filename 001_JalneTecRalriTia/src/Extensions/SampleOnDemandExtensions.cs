@@ -26,6 +26,7 @@ public static class SampleOnDemandExtensions
             var hasValue     = false;
             var armed        = false;
             var completed    = false;
+            var emitting     = false;
             T? latest        = default;
 
             var subscription = source.Subscribe(
@@ -58,6 +59,7 @@ public static class SampleOnDemandExtensions
                                 emitted  = latest!;
                                 hasValue = false;
                                 latest   = default;
+                                emitting = true;
                             }
 
                             // OnNext runs outside the lock, so a slow observer does not block
@@ -66,7 +68,10 @@ public static class SampleOnDemandExtensions
 
                             bool finish;
                             lock (gate)
-                                finish = completed && !hasValue;
+                            {
+                                emitting = false;
+                                finish   = completed && !hasValue;
+                            }
 
                             if (finish)
                                 observer.OnCompleted();
@@ -87,16 +92,16 @@ public static class SampleOnDemandExtensions
                     lock (gate)
                     {
                         completed = true;
-                        // If a timer is pending, completion waits for it so that the last value is
-                        // still emitted.
-                        if (!armed)
+                        // If a timer is pending or its value is being delivered, completion waits
+                        // for it so that the last value is still emitted first.
+                        if (!armed && !emitting)
                         {
                             observer.OnCompleted();
                             return;
                         }
                     }
 
-                    // if armed, completion gets delayed until the pending timer fires
+                    // if armed or emitting, completion gets delayed until the timer's delivery ends
                 });
 
             // Combine: upstream subscription + pending timer disposal

@@ -150,12 +150,11 @@ namespace JalneTec.RalriTia.Services
 			if (bytes.Length == 0)
 				return;
 
-			if (!this.triggers.TryGetValue(bytes, out var list))
-			{
-				list = new List<(ITriggerInstance Instance, bool Value)>();
-				this.triggers.TryAdd(bytes, list);
-			}
-			list.Add((instance, value));
+			// The list is filled before it is published and replaced rather than changed, so the
+			// listen loop never enumerates a list while it is being added to.
+			this.triggers.AddOrUpdate(bytes,
+				_ => new List<(ITriggerInstance Instance, bool Value)> { (instance, value) },
+				(_, list) => new List<(ITriggerInstance Instance, bool Value)>(list) { (instance, value) });
 		}
 	}
 }

@@ -115,8 +115,8 @@ namespace JalneTec.RalriTia.Services
                 if (value is null) return null;
                 // The hold is clamped again on read, so a row edited by hand still stays within
                 // zero to one day.
-                int seconds = obj["forSeconds"]?.Value<int?>() ?? 0;
-                return new UnitVitalLimit(value.Value, Math.Clamp(seconds, 0, MaxForSeconds));
+                double seconds = obj["forSeconds"]?.Value<double?>() ?? 0;
+                return new UnitVitalLimit(value.Value, (int)Math.Clamp(Math.Round(seconds), 0, MaxForSeconds));
             }
             catch (Exception e) when (e is Newtonsoft.Json.JsonException or FormatException or InvalidCastException)
             {
