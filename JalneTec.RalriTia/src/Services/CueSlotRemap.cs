@@ -172,14 +172,14 @@ public static class CueSlotRemap
 
     // Two different ids landing on the same id would decide merge outcomes by which got
     // copied last - refused with both ids, so the operator sees the clash.
-    Dictionary<int, int> target_to_source = new();
+    Dictionary<int, int> targetToSource = new();
     foreach (int id in used)
     {
       // Ids no rule moves stay in place, so moving onto a staying id clashes. With ids 1 and 2,
       // "1>2" fails, while "1>2,2>3" passes.
       int target = mapping.GetValueOrDefault(id, id);
-      if (!target_to_source.TryAdd(target, id))
-        throw new UserFacingException($"Slot id mapping: slot ids {target_to_source[target]} and {id} would both end up on slot id {target}");
+      if (!targetToSource.TryAdd(target, id))
+        throw new UserFacingException($"Slot id mapping: slot ids {targetToSource[target]} and {id} would both end up on slot id {target}");
     }
 
     return mapping;

@@ -298,24 +298,24 @@ public class JalneTecScanner : IPeripheralDeviceScanner
 			}
 		}
 
-		var (host2, storedPort) = SplitHostPort(storedAddress);
-		if (host2 is not null)
+		var (storedHost, storedPort) = SplitHostPort(storedAddress);
+		if (storedHost is not null)
 		{
 			if (storedPort is { } port)
 			{
-				Add(host2, port);
+				Add(storedHost, port);
 			}
 			else
 			{
 				// Prefer the port the unit was found on, then the usual ones.
 				if (unit is not null)
 				{
-					Add(host2, unit.Port);
+					Add(storedHost, unit.Port);
 				}
 
 				foreach (var candidate in FallbackPorts)
 				{
-					Add(host2, candidate);
+					Add(storedHost, candidate);
 				}
 			}
 		}
@@ -344,14 +344,14 @@ public class JalneTecScanner : IPeripheralDeviceScanner
 				return (value.Trim('[', ']'), null);
 			}
 
-			var host2 = value.Substring(1, close - 1);
+			var host = value.Substring(1, close - 1);
 			var rest = value.Substring(close + 1);
 			// After the closing bracket, anything but a valid ":port" is dropped. "[fe80::1]:8080"
 			// gives ("fe80::1", 8080) and "[fe80::1]x" gives ("fe80::1", null). Without a closing
 			// bracket the brackets are only stripped.
 			return rest.StartsWith(':') && TryParsePort(rest.Substring(1), out var port)
-				? (host2, port)
-				: (host2, null);
+				? (host, port)
+				: (host, null);
 		}
 
 		// More than one colon is an IPv6 address, not host:port.

@@ -29,7 +29,7 @@ namespace JalneTec.RalriTia.Services
 		/// A packet fires every pattern that is a prefix of it, so overlapping patterns such as 01
 		/// and 01 02 both fire on 01 02 03.
 		/// </summary>
-		private readonly ConcurrentDictionary<byte[], List<(ITriggerInstance, bool)>> triggers = new ConcurrentDictionary<byte[], List<(ITriggerInstance Instance, bool Value)>>();
+		private readonly ConcurrentDictionary<byte[], List<(ITriggerInstance Instance, bool Value)>> triggers = new ConcurrentDictionary<byte[], List<(ITriggerInstance Instance, bool Value)>>();
 
 		public UdpListener(ILogger<UdpListener> logger, int port)
 		{
@@ -82,13 +82,13 @@ namespace JalneTec.RalriTia.Services
                         {
                             this.log.LogDebug("Pattern match on {Data}", string.Join(",", pair.Key.Select(x => x.ToString("x2"))));
 
-                            foreach (var instance in pair.Value)
+                            foreach (var trigger in pair.Value)
                             {
                                 // Actions run one at a time. If one throws, the rest for this
                                 // packet are skipped, the error is logged below, and listening
                                 // goes on.
-                                await instance.Item1.Action.Invoke(instance.Item1.Id, instance.Item2);
-                                instance.Item1.InjectReceivedData.OnNext((instance.Item2, instance.Item2));
+                                await trigger.Instance.Action.Invoke(trigger.Instance.Id, trigger.Value);
+                                trigger.Instance.InjectReceivedData.OnNext((trigger.Value, trigger.Value));
                             }
                             
                         }
