@@ -127,15 +127,15 @@ public class ArtNetRdmClient : ArtNetClient
     internal Task SendRdmData(byte[] rdmData, IPEndPoint targetAddress, ushort portAddress)
     {
         // ArtRdm carries the full 15-bit Port-Address: low byte in Address, high byte in Net.
-        var artTod = new ArtRdmPacket
+        var artRdm = new ArtRdmPacket
         {
             Address = (byte) (portAddress & 0xFF),
             Net = (byte) (portAddress >> 8),
-            SubStartCode = 0x01,
+            SubStartCode = RdmPacket.SubStartCode,
             RdmData = rdmData,
         };
 
-        return QueuePacketForSending(targetAddress, artTod, false);
+        return QueuePacketForSending(targetAddress, artRdm, false);
     }
 
     internal async Task<byte[]?> ExchangeAsync(byte[] rdmData, IPEndPoint targetAddress, ushort portAddress, TimeSpan timeout, CancellationToken cancellationToken)

@@ -59,14 +59,14 @@ public sealed class ArtNetRdmTransport : IRdmTransport
             }
 
             // Prepend the RDM start code and sub-start code.
-            var expected = new byte[2 + response.Length];
+            var reply = new byte[2 + response.Length];
             // Puts back the start code and sub-start code, so the reply has the same layout as the
             // packet passed in.
-            expected[0] = 0xCC;
-            expected[1] = 0x01;
-            response.CopyTo(expected.AsSpan(2));
+            reply[0] = RdmPacket.StartCode;
+            reply[1] = RdmPacket.SubStartCode;
+            response.CopyTo(reply.AsSpan(2));
 
-            return RdmTransportResult.Reply(expected);
+            return RdmTransportResult.Reply(reply);
         }
 
         // Broadcasts and other commands are sent without waiting for a reply.
