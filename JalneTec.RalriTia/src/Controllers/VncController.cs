@@ -166,8 +166,7 @@ public class VncController : ControllerBase
         // instead of falling back to loopback.
         if (!string.IsNullOrWhiteSpace(configured))
         {
-            var parsed = TryParseTarget(configured, out host, out port);
-            return parsed;
+            return TryParseTarget(configured, out host, out port);
         }
 
         // On Balena the server and the web app share the host network, so loopback reaches

@@ -44,12 +44,8 @@ public static class ImageExtensions
                 throw new ArgumentException("Both newWidth and newHeight cannot be zero.");
             }
 
-            // Calculate the new target size while maintaining the aspect ratio
-            var targetWidth = newWidth;
-            var targetHeight = newHeight;
-
             // Determine the scaling factor to maintain aspect ratio
-            var scale = Math.Min((double)targetWidth / image.Width, (double)targetHeight / image.Height);
+            var scale = Math.Min((double)newWidth / image.Width, (double)newHeight / image.Height);
 
             // Calculate the new width and height
             var newWidthScaled = (int)(image.Width * scale);

@@ -84,7 +84,7 @@ namespace JalneTec.RalriTia.Services
       object argument = status.Kind?.ToUpperInvariant() switch {
         "LEVEL" => status.Value,
         "TOGGLE" => status.Value != 0d ? "On" : "Off",
-        "SELECTOR" => (object)(status.ChoiceName ?? string.Empty),
+        "SELECTOR" => status.ChoiceName ?? string.Empty,
         "COUNTER" => status.Number.GetValueOrDefault(),
         _ => status.Value
       };
