@@ -70,7 +70,7 @@ public class JalneTecDeviceDetailsProvider : IDeviceDetailsProvider
             // base details are kept.
             if (result.Status is null)
             {
-                model.Note = "Update this unit to see its details.";
+                model.Note = UnitMonitorClient.LegacyNote;
                 return model;
             }
             Apply(result.Status, model);
